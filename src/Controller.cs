@@ -9,7 +9,7 @@ using System.Windows.Media.Animation;
 namespace GenericObnenexRestoreTool {
 
     // implements the logic to modify the Installer Class
-    internal class Controller {
+    internal partial class Controller {
 
         // View reference
         private readonly MainWindow view;
@@ -23,6 +23,9 @@ namespace GenericObnenexRestoreTool {
 
 
         // UWP Name
+        /// <summary>
+        /// Must equal the winget ID in UWPInstaller so the Store page opened is the same product.
+        /// </summary>
         private readonly string uwpId = "9N36PPMP8S23";
 
         // Installation logs
@@ -38,6 +41,7 @@ namespace GenericObnenexRestoreTool {
             this.view = view;
 
             // Background
+            // Set background
             view.MainWindowGrid.Background = new LinearGradientBrush {
                 // More colors: https://docs.microsoft.com/en-us/dotnet/api/system.windows.media.colors
                 GradientStops = {
@@ -47,14 +51,22 @@ namespace GenericObnenexRestoreTool {
                 }
             };
 
+            // Load resources
             // Welcome text
-            view.LogsBlock.Text = "\n\n\n\n\n\n\n" +
-                "   Generic Obnenex Restore Tool\n";
+            // Reached only when both checks pass. The && skips device matching after a failed
+            // extraction, so only the first failure message is shown.
+            if (ExtractResources() && SelectInstalledInfs()) {
+                view.LogsBlock.Text = "\n\n\n\n\n\n\n" +
+                    "   Generic Obnenex Restore Tool\n";
 
-            view.LogsBlock.Text += "   Click Install to begin the restoration process.\n";
+                view.LogsBlock.Text += "   Click Install to begin the restoration process.\n";
+            }
 
 
             // Register for the installer events we will need
+            // Load progress event
+            // Every helper's progress and log events feed the same two handlers. They are attached
+            // only after the startup checks.
             resourceExtractor = new ResourceExtractor();
             resourceExtractor.ResourceExtractingProgressChanged += OnProgressChanged;
             resourceExtractor.LogsGenerated += OnLogsGenerated;
@@ -81,6 +93,7 @@ namespace GenericObnenexRestoreTool {
 
         /// <summary>
         /// Resinstall Obnenex Driver and UWP Method
+        /// Handle install button event
         /// </summary>
         public async Task BtnInstall_Click(object sender, EventArgs e) {
             var downloadSucceed = false;
@@ -92,7 +105,7 @@ namespace GenericObnenexRestoreTool {
                 Application.Current.Shutdown();
                 return;
             } else if ((view.InstallBtn.Content.ToString() == "Contact us")) {
-                Process.Start("http://support-desk.example");
+                Process.Start(new ProcessStartInfo("http://support-desk.example") { UseShellExecute = true });
                 return;
             }
 
@@ -104,6 +117,7 @@ namespace GenericObnenexRestoreTool {
 
             view.ProgressBar.Visibility = Visibility.Visible;
             view.ProgressBar.Value = 0;
+            // Load color animation
             var colorAnimation = new ColorAnimation {
                 From = Colors.Green,
                 To = Colors.Aquamarine,
@@ -118,6 +132,9 @@ namespace GenericObnenexRestoreTool {
             progressBarBrush.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
 
 
+            // Processing begin
+            // Steps run in order over contiguous progress slices from 0 to 100. The first
+            // exception skips every later step and leaves success false.
             try {
 
                 // Phase 0
@@ -142,7 +159,10 @@ namespace GenericObnenexRestoreTool {
 
 
                     // Phase 4 Delete the Obnenex driver if exists
-                    await driverInstaller.UninstallDriverAsync(40, 50);
+                    await driverInstaller.UninstallINFsAsync(40, 50);
+
+                    // Remove the suite's service and folders; this reports no progress.
+                    await systemFilesHandler.RemoveSystemFilesAsync();
 
 
                     // Phase 5
@@ -150,6 +170,8 @@ namespace GenericObnenexRestoreTool {
 
 
                     // Phase 6
+                    // False means winget was missing or the package was not detected. The run
+                    // still counts as successful and then opens the Store page.
                     driverExists = await uwpInstaller.InstallUwpAppAsync(70, 90);
 
 
@@ -184,10 +206,12 @@ namespace GenericObnenexRestoreTool {
 
             // downloadSucceed is overwritten with the result of opening the store page. Failing to
             // launch the store turns the run into the failure screen.
+            // Open Obnenex UWP page once the installation is completed
             if (downloadSucceed && !driverExists) {
 
                 // Installation has succeeded, but the UWP could not be installed automatically.
                 downloadSucceed = await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://pdp/?ProductId=" + uwpId));
+                // If the Store page cannot be opened, the run is reported as failed.
                 if (!downloadSucceed) {
                     view.LogsBlock.Text += "Unable to open Microsoft Store.";
                 }
@@ -206,6 +230,7 @@ namespace GenericObnenexRestoreTool {
             view.LogsBlock.FontSize = 16;
             view.LogsBlock.Foreground = Brushes.Navy;
             // Stop flashing the bar
+            // Passing null stops the pulsing animation.
             progressBarBrush.BeginAnimation(SolidColorBrush.ColorProperty, null);
 
             if (downloadSucceed) {
@@ -229,6 +254,7 @@ namespace GenericObnenexRestoreTool {
                 view.ProgressBar.Value = 0;
                 view.InstallBtn.Content = "Contact us";
 
+                // This label turns the second button from reboot into log saving.
                 view.RebootBtn.Content = "Save Logs";
                 view.RebootBtn.Foreground = Brushes.White;
                 view.RebootBtn.Background = Brushes.MediumAquamarine;
@@ -264,6 +290,7 @@ namespace GenericObnenexRestoreTool {
 
             await Task.Run(() => {
                 // Restarts with zero delay, started off the UI thread.
+                // /r restarts the machine and /t 0 sets no delay.
                 Process.Start("ShutDown", "/r /t 0");
             });
         }
@@ -284,6 +311,8 @@ namespace GenericObnenexRestoreTool {
 
         public void OnLogsGenerated(string message) {
             // Update UI elements on the main thread
+            // Events arrive on worker threads, and Invoke runs the update on the UI thread,
+            // blocking the caller until it finishes.
             view.Dispatcher.Invoke(() => {
                 view.LogsBlock.Text += message + "\n";
 

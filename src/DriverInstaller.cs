@@ -14,7 +14,7 @@ namespace GenericObnenexRestoreTool
     /// Removes and reinstalls the suite's driver packages through Newdev and WMI. The events are
     /// raised without a null check, so handlers must be attached before any method runs.
     /// </summary>
-    internal class DriverInstaller
+    internal partial class DriverInstaller
     {
         /// <summary>
         /// Both imports report failure by returning false; the Win32 code is read with
@@ -60,8 +60,13 @@ namespace GenericObnenexRestoreTool
             LogsGenerated("Installing " + Path.GetFileName(infPath) + "...");
             bool needReboot = false;
 
+            // Error 259 is handled as the case where the best driver is already installed, and
+            // counts as success. Any other failure throws InstallException, which ends
+            // InstallDriverAsync and skips the INFs after this one.
             if (!DiInstallDriver(IntPtr.Zero, infPath, 0, ref needReboot))
             {
+                // This must be read straight after the call, before another SetLastError P/Invoke
+                // can overwrite the saved error.
                 int errorCode = Marshal.GetLastWin32Error();
                 // Treated as success so that a package already present does not abort the run.
                 if (errorCode == 0x00000103) //ERROR_NO_MORE_ITEMS
@@ -88,6 +93,8 @@ namespace GenericObnenexRestoreTool
             LogsGenerated("Uninstalling " + infPath + "...");
             bool needReboot = false;
 
+            // This uninstall is forced. A failure is only logged, so one package that can't be
+            // removed does not stop the scan of the other OEM INFs.
             if (!DiUninstallDriver(IntPtr.Zero, infPath, DIIRFLAG_FORCE_INF, ref needReboot))
             {
                 int errorCode = Marshal.GetLastWin32Error();
@@ -102,6 +109,8 @@ namespace GenericObnenexRestoreTool
         {
             // With throwOnMissingSubKey false, a key that is already gone is a no-op, so the list
             // may name keys absent on this machine.
+            // Passing false makes a missing key a no-op instead of an ArgumentException, so the
+            // fixed key lists below can run on any machine.
             field.DeleteSubKeyTree(key, false);
         }
 
@@ -114,10 +123,14 @@ namespace GenericObnenexRestoreTool
             LogsGenerated("Delete Obnenex registered keys...");
 
             var cts = new System.Threading.CancellationTokenSource();
+            // All keys are deleted in one worker thread. Any exception other than a missing key,
+            // such as denied write access to HKLM, surfaces at the await and skips every key after
+            // it.
             await Task.Run(() =>
             {
                 DriverInstallProgressChanged(phaseStart);
                 //Obnenex driver and suites specific
+                // LOCAL_MACHINE
                 RemoveRegistryKeys(Registry.LocalMachine, @"SOFTWARE\Obnenex\A-Volute.Obnenex");
                 RemoveRegistryKeys(Registry.LocalMachine, @"SOFTWARE\Obnenex\Mirroring");
                 RemoveRegistryKeys(Registry.LocalMachine, @"SOFTWARE\Obnenex\Obnenex3");
@@ -125,6 +138,7 @@ namespace GenericObnenexRestoreTool
                 RemoveRegistryKeys(Registry.LocalMachine, @"SOFTWARE\Obnenex\ObnenexV3");
 
                 RemoveRegistryKeys(Registry.LocalMachine, @"SOFTWARE\A-Volute\Obnenex");
+                // CURRENT_USER
                 // HKCU is the hive of the account running the tool; other users' hives are not
                 // touched.
                 RemoveRegistryKeys(Registry.CurrentUser, @"SOFTWARE\A-Volute\Obnenex");
@@ -132,6 +146,7 @@ namespace GenericObnenexRestoreTool
                 RemoveRegistryKeys(Registry.CurrentUser, @"SOFTWARE\Obnenex\A-Volute.Obnenex");
 
 
+                // CLASSES_ROOT
                 //Obnenex APO's clsids
                 RemoveRegistryKeys(Registry.ClassesRoot, @"AudioEngine\AudioProcessingObjects\{670173E1-78CF-11E5-A837-0800200C9A66}");
                 RemoveRegistryKeys(Registry.ClassesRoot, @"AudioEngine\AudioProcessingObjects\{670173E2-78CF-11E5-A837-0800200C9A66}");
@@ -222,6 +237,8 @@ namespace GenericObnenexRestoreTool
         public async Task InstallDriverAsync(INFLoader targetINFs, int phaseStart, int phaseEnd)
         {
             int phaseDuration = phaseEnd - phaseStart;
+            // The list order is the install order: the extension INF first, then the
+            // APO-generation folder, then the optional component folders.
             List<string> infFiles = targetINFs.GetINFsToBeInstalled();
 
             var cts = new System.Threading.CancellationTokenSource();
@@ -231,6 +248,8 @@ namespace GenericObnenexRestoreTool
                 int installedCount = 0;
                 foreach (string infFile in infFiles)
                 {
+                    // Progress is reported before each install: 5 INFs over 60..80 give 60, 64,
+                    // 68, 72, 76. An empty list reports nothing.
                     int progressPercentage = installedCount * 100 / infFiles.Count;
                     if (progressPercentage > 100) { progressPercentage = 100; }
 

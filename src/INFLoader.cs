@@ -31,6 +31,10 @@ namespace GenericObnenexRestoreTool
             // hwid must occur in some line, or Array.Find returns null and the chain throws
             // NullReferenceException. E.g. "%Device.ExtensionDesc% = Foo_Ext,HDAUDIO\X" gives
             // "Foo_Ext".
+            // Precondition: extensionINF must contain a line holding hwid, or Find returns null
+            // and this throws. The first comma field, after the prefix is removed, names the
+            // sections. For example, "%Device.ExtensionDesc% = X_Inst, ..." gives
+            // [X_Inst.Components] and [X_Inst.Devices].
             string apoCompName = Array.Find(extInfLines, line => line.Contains(hwid))
                                  .Replace("%Device.ExtensionDesc% = ", "")
                                  .Split(',')
@@ -49,6 +53,7 @@ namespace GenericObnenexRestoreTool
             string[] APOINF = Directory.GetFiles(Path.Combine(driverResourceFolder, apoGen), "*.inf", SearchOption.TopDirectoryOnly);
             // Top-level INFs of the generation folder; a missing folder makes Directory.GetFiles
             // throw DirectoryNotFoundException.
+            // Every folder read in this constructor must exist under Drivers, or GetFiles throws.
             foreach (string file in APOINF)
             {
                 targetINFs.Add(file);

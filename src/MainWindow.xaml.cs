@@ -21,6 +21,8 @@ namespace GenericObnenexRestoreTool {
 
             // Instantiate the Controller MVC object
             // And pass the MainWindow 'this'
+            // Created after InitializeComponent because the Controller constructor immediately
+            // reads and writes the named elements.
             controller = new Controller(this);
         }
         #endregion
@@ -31,6 +33,9 @@ namespace GenericObnenexRestoreTool {
          = EventHandlerS                                              =
          =============================================================*/
         #region Control Event Handler
+        /// <summary>
+        /// Thin wrappers that keep all state and branching in Controller.
+        /// </summary>
         private async void BtnInstall_Click(object sender, RoutedEventArgs e) {
             // async void is what the Click signature allows. An exception escaping the Controller
             // is rethrown on the dispatcher.

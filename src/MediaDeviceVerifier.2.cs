@@ -8,23 +8,8 @@ using System.Configuration.Install;
 
 namespace GenericObnenexRestoreTool
 {
-    internal class MediaDeviceVerifier
+    internal partial class MediaDeviceVerifier
     {
-        private readonly string multimediaGUID = "{4D36E96C-E325-11CE-BFC1-08002BE10318}";
-        private readonly string programDataDir = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-        private readonly string driverResourceFolder = "Drivers";
-
-        public MediaDeviceVerifier()
-        {
-            driverResourceFolder = Path.Combine(programDataDir, "ObnenexRestoreTool", driverResourceFolder);
-        }
-
-        private string[] GetAllResourceExtInfFilePaths()
-        {
-            // Get all INF files in the Drivers directory with file name ends with "Ext.inf"
-            return Directory.GetFiles(driverResourceFolder, "*Ext.inf", SearchOption.AllDirectories);
-        }
-
         /// <summary>
         /// Returns a loader for the first multimedia-class hardware ID found in any bundled
         /// *Ext.inf, plus every "name / hardware ID" text seen up to that point. With no match, the

@@ -11,7 +11,7 @@ namespace GenericObnenexRestoreTool
     /// Finds the first media-class device hardware ID that a bundled extension INF targets for
     /// render, and builds its INFLoader.
     /// </summary>
-    internal class MediaDeviceVerifier
+    internal partial class MediaDeviceVerifier
     {
         /// <summary>
         /// Compared with each PnP entity's ClassGuid, ignoring case.
@@ -32,6 +32,7 @@ namespace GenericObnenexRestoreTool
         {
             // Searches the whole Drivers tree; the parent folder of each hit decides its APO
             // generation below.
+            // Get all INF files in the Drivers directory with file name ends with "Ext.inf"
             return Directory.GetFiles(driverResourceFolder, "*Ext.inf", SearchOption.AllDirectories);
         }
 

@@ -10,7 +10,7 @@ namespace GenericObnenexRestoreTool
     /// Unpacks the embedded zip into the ProgramData working directory and empties that directory
     /// afterwards.
     /// </summary>
-    internal class ResourceExtractor
+    internal partial class ResourceExtractor
     {
         /// <summary>
         /// A manifest name is the default namespace plus the folder path plus the file name.
@@ -123,6 +123,8 @@ namespace GenericObnenexRestoreTool
                 LogsGenerated("Cleaning up after the installation...");
                 string workingDir = Path.Combine(programDataDir, "ObnenexRestoreTool");
 
+                // A missing folder still reports phaseEnd, so progress reaches the end of this
+                // phase.
                 if (!Directory.Exists(workingDir))
                 {
                     LogsGenerated("Done.");
@@ -143,6 +145,9 @@ namespace GenericObnenexRestoreTool
                     if (progressPercentage > 100) { progressPercentage = 100; }
                     // Uses the full band, e.g. phaseStart 80, phaseEnd 100, file 3 of 4: 80 + 75 *
                     // 20 / 100 = 95.
+                    // Progress is computed from the count before each delete and reported after
+                    // it: 4 files over 80..100 give 80, 85, 90, 95. An empty folder skips the
+                    // loop, so total is never a zero divisor.
                     int adjustedProgressPercentage = phaseStart + (progressPercentage * phaseDuration) / 100;
                     file.Delete();
                     fileNumber++;

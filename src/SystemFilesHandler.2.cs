@@ -1,9 +1,5 @@
 using System;
-using System.IO;
-using System.Runtime.InteropServices;
 using System.ServiceProcess;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace GenericObnenexRestoreTool
 {
@@ -11,100 +7,15 @@ namespace GenericObnenexRestoreTool
     /// Stops and deletes the service and empties its folders. The file steps log errors and
     /// continue rather than throw.
     /// </summary>
-    internal class SystemFilesHandler
+    internal partial class SystemFilesHandler
     {
-        const uint SC_MANAGER_ALL_ACCESS = 0xF003F;
-        const uint SERVICE_STOP = 0x0020;
-        const uint DELETE = 0x00010000;
-
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, uint dwDesiredAccess);
-        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern IntPtr OpenSCManager(string lpMachineName, string lpDatabaseName, uint dwDesiredAccess);
-        [DllImport("advapi32.dll", SetLastError = true)]
-        static extern bool DeleteService(IntPtr hService);
-        [DllImport("advapi32.dll", SetLastError = true)]
-        static extern bool CloseServiceHandle(IntPtr hSCObject);
-
-        public event ProgressChangedEventHandler SystemFilesHandlerProgressChanged;
-        public event LogsEventHandler LogsGenerated;
-
-        private readonly string winDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        private readonly string programDataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-
-        public SystemFilesHandler()
-        {
-        }
-
-        private void RemoveAGSConfigurator()
-        {
-            // Empty folder
-            string targetFolder1 = Path.Combine(winDir, @"System32\A-Volute");
-            if (Directory.Exists(targetFolder1))
-            {
-                LogsGenerated("Cleaning folder " + targetFolder1 + " ...");
-                SetAttributesNormal(targetFolder1);
-                DeleteFolders(targetFolder1);
-            }
-        }
-
-        private void RemoveModulesFolder()
-        {
-            string targetFolder = Path.Combine(programDataDir, "A-Volute");
-            if (Directory.Exists(targetFolder))
-            {
-                LogsGenerated("Cleaning folder " + targetFolder + " ...");
-                SetAttributesNormal(targetFolder);
-                DeleteFolders(targetFolder);
-            }
-        }
-
-
-
         /// <summary>
-        /// Attributes are reset first because File.Delete refuses read-only files with
-        /// UnauthorizedAccessException. Failures are logged and skipped.
+        /// Any exception while reading the status or stopping, including the 10-second wait
+        /// expiring, is logged as a missing service and ends the method without deleting.
         /// </summary>
-        private void SetAttributesNormal(string dir)
-        {
-            var files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
-            foreach (var file in files)
-            {
-                try
-                {
-                    LogsGenerated("Setting file attribute... " + file);
-                    File.SetAttributes(file, FileAttributes.Normal);
-                }
-                catch
-                {
-                    LogsGenerated("Setting file attribute failed. Skip the process.");
-                }
-            }
-        }
-
-        /// <summary>
-        /// Deletes files only; the directory tree stays. Files held open by a running process are
-        /// logged and left in place.
-        /// </summary>
-        private void DeleteFolders(string dir)
-        {
-            var files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
-            foreach (var file in files)
-            {
-                LogsGenerated("Deleting file... " + file);
-                try
-                {
-                    File.Delete(file);
-                }
-                catch
-                {
-                    LogsGenerated($"File {file} is being used, let it be overwritten later.");
-                }
-            }
-        }
-
         private void StopAndDeleteService(string serviceName)
         {
+            //This will delete Obnenex service
             ServiceController sc = new ServiceController(serviceName);
             IntPtr serviceHandle;
             IntPtr SCManagerHandle;
@@ -113,10 +24,13 @@ namespace GenericObnenexRestoreTool
             // where Status throws, and a stop that does not reach Stopped within 10 seconds.
             try
             {
+                // Check if the service is already stopped
                 if (sc.Status != ServiceControllerStatus.Stopped)
                 {
                     LogsGenerated("Stopping service: " + serviceName);
+                    // Stop the service
                     sc.Stop();
+                    // Wait for the service to stop
                     sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
                     LogsGenerated("Service stopped.");
                 }
@@ -129,6 +43,9 @@ namespace GenericObnenexRestoreTool
             // A zero manager handle makes OpenService return zero too, so that case is logged as a
             // missing service.
             SCManagerHandle = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
+            // Open a handle to the service with delete and control access
+            // Zero for any failure, including a zero manager handle or refused access; all are
+            // logged as a missing service.
             serviceHandle = OpenService(SCManagerHandle, serviceName, DELETE | SERVICE_STOP);
             if (serviceHandle == IntPtr.Zero)
             {
@@ -138,6 +55,9 @@ namespace GenericObnenexRestoreTool
             }
             // DeleteService only marks the service for deletion. Stopping it first lets the
             // removal complete once the handles below are closed.
+            // DeleteService only marks the service; the SCM removes it once every open handle
+            // to it is closed.
+            // Attempt to delete the service
             if (!DeleteService(serviceHandle))
             {
                 LogsGenerated("Failed to delete service: " + serviceName + ".");
@@ -150,31 +70,5 @@ namespace GenericObnenexRestoreTool
             CloseServiceHandle(serviceHandle);
             CloseServiceHandle(SCManagerHandle);
         }
-
-        public async Task RemoveSystemFilesAsync()
-        {
-            var cts = new CancellationTokenSource();
-            // The service is stopped before the folders are cleaned, so fewer of its files are
-            // still held open when deletion runs.
-            await Task.Run(() =>
-            {
-                StopAndDeleteService("ObnenexService");
-                RemoveAGSConfigurator();
-                RemoveModulesFolder();
-            }, cts.Token);
-        }
-
-        protected virtual void OnSystemFilesHandlerProgressChanged(int percentage)
-        {
-            SystemFilesHandlerProgressChanged?.Invoke(percentage);
-        }
-
-        protected virtual void OnLogsGenerated(string message)
-        {
-            LogsGenerated?.Invoke(message);
-        }
-
-        public delegate void ProgressChangedEventHandler(int percentage);
-        public delegate void LogsEventHandler(string message);
     }
 }

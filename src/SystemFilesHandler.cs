@@ -11,7 +11,7 @@ namespace GenericObnenexRestoreTool
     /// Stops and deletes the suite's service, then empties its folders under System32 and
     /// ProgramData. It raises log messages only, never progress.
     /// </summary>
-    internal class SystemFilesHandler
+    internal partial class SystemFilesHandler
     {
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, uint dwDesiredAccess);
@@ -49,6 +49,7 @@ namespace GenericObnenexRestoreTool
         private void RemoveAGSConfigurator()
         {
             //AGS configurator
+            // Empty folder
             string agsConfigurator = Path.Combine(winDir, @"System32\A-Volute");
 
             if (Directory.Exists(agsConfigurator))
@@ -115,66 +116,6 @@ namespace GenericObnenexRestoreTool
             }
         }
 
-        /// <summary>
-        /// Any exception while reading the status or stopping, including the 10-second wait
-        /// expiring, is logged as a missing service and ends the method without deleting.
-        /// </summary>
-        private void StopAndDeleteService(string serviceName)
-        {
-            //This will delete Obnenex service
-            ServiceController controller = new ServiceController(serviceName);
-
-            try
-            {
-                // Check if the service is already stopped
-                if (controller.Status != ServiceControllerStatus.Stopped)
-                {
-                    LogsGenerated("Stopping service: " + serviceName);
-                    // Stop the service
-                    controller.Stop();
-
-                    // Wait for the service to stop
-                    controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-                    LogsGenerated("Service stopped.");
-                }
-            }
-            catch
-            {
-                LogsGenerated(serviceName + " not existed, continue the process...");
-                return;
-            }
-
-
-            IntPtr scHandle = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
-
-            // Open a handle to the service with delete and control access
-            IntPtr serviceHandle = OpenService(scHandle, serviceName, SERVICE_STOP | DELETE);
-
-            // Zero for any failure, including a zero manager handle or refused access; all are
-            // logged as a missing service.
-            if (serviceHandle == IntPtr.Zero)
-            {
-                LogsGenerated(serviceName + " not existed, continue the process...");
-                return;
-            }
-
-            // Attempt to delete the service
-            if (!DeleteService(serviceHandle))
-            {
-                LogsGenerated("Failed to delete service: " + serviceName + ".");
-                return;
-            }
-            else
-            {
-                // DeleteService only marks the service; the SCM removes it once every open handle
-                // to it is closed.
-                LogsGenerated("Service " + serviceName + " deleted successfully.");
-            }
-
-            CloseServiceHandle(scHandle);
-
-        }
-
         public async Task RemoveSystemFilesAsync()
         {
             var cts = new System.Threading.CancellationTokenSource();
@@ -183,6 +124,8 @@ namespace GenericObnenexRestoreTool
 
 
                 //Stopping Obnenex service
+                // The service is stopped before the folders are cleaned, so fewer of its files are
+                // still held open when deletion runs.
                 StopAndDeleteService("ObnenexService");
 
                 RemoveAGSConfigurator();

@@ -37,10 +37,18 @@ namespace GenericObnenexRestoreTool {
         private readonly string localAppDataDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
         // Obnenex UWP FamilyName
+        /// <summary>
+        /// Package family name used for provisioning. The lookups below match install paths only on
+        /// the part of this name up to the underscore.
+        /// </summary>
         private readonly string appFamilyName = "MisaLin.Obnenex_w2gh52qy24etm";
 
 
         // Obnenex Product ID
+        /// <summary>
+        /// Store product ID passed to winget. Controller keeps its own copy for the Store link, and
+        /// the two must stay equal.
+        /// </summary>
         private readonly string uwpId = "9N36PPMP8S23";
 
 
@@ -60,7 +68,7 @@ namespace GenericObnenexRestoreTool {
             var packagePathList = new List<string>();
 
             var packageManager = new PackageManager();
-            Windows.Foundation.Collections.IIterable<Package> provisionedPackages = packageManager.FindProvisionedPackages();
+            IEnumerable<Package> provisionedPackages = packageManager.FindProvisionedPackages();
 
             // Find Obnenex apps installed for all users.
             foreach (var package in provisionedPackages) {
@@ -87,7 +95,7 @@ namespace GenericObnenexRestoreTool {
             var packagePathList = new List<string>();
 
             var packageManager = new PackageManager();
-            Windows.Foundation.Collections.IIterable<Package> currentUserPackages = packageManager.FindPackagesForUser(string.Empty);
+            IEnumerable<Package> currentUserPackages = packageManager.FindPackagesForUser(string.Empty);
 
             // Find Obnenex apps installed for current user.
             foreach (var package in currentUserPackages) {
@@ -126,6 +134,9 @@ namespace GenericObnenexRestoreTool {
 
         /// <summary>
         /// Uninstall the Obnenex UWP for current user and all users.
+        /// The range is split in halves, one for each removal loop. With (0, 20) each half is 10
+        /// points, so 50% of a removal reports 5 in the first loop and 15 in the second. A failed
+        /// removal propagates and skips the rest.
         /// </summary>
         /// <returns></returns>
         public async Task UninstallUwpAppAsync(int phaseStart, int phaseEnd) {
@@ -149,6 +160,8 @@ namespace GenericObnenexRestoreTool {
                         // Multiplying before dividing by 100 keeps each step visible. In 20..30,
                         // 60% gives 20 + 60*5/100 = 23. Dividing first would round every value
                         // below 100% down to zero.
+                        // Integer division means an odd duration loses a point, e.g. 15 gives
+                        // halves of 7.
                         var uwpPercentage = phaseStart + (int)progress.percentage * (phaseDuration / 2) / 100;
 
                         UWPInstallProgressChanged(uwpPercentage);
@@ -161,6 +174,7 @@ namespace GenericObnenexRestoreTool {
             }
 
 
+            // User installed UWP apps
             if (GetCurrentUserObnenexUWPPackageName().Count > 0) {
                 LogsGenerated("Remove existed Obnenex UWP for current user...");
 
@@ -188,6 +202,9 @@ namespace GenericObnenexRestoreTool {
         /// <summary>
         /// Installs the Obnenex UWP.
         /// Download it from the Microsoft Store if it doesn't exist. 
+        /// Returns false without throwing when winget is absent or the package is not found
+        /// afterwards, and the caller then opens the Store page. A provisioning failure propagates
+        /// from the await.
         /// </summary>
         /// <returns></returns>
         public async Task<bool> InstallUwpAppAsync(int phaseStart, int phaseEnd) {
@@ -206,10 +223,12 @@ namespace GenericObnenexRestoreTool {
 
 
             // Run winget commands in a new thread, the progress bar may freeze but will run smoothly when Obnenex is downloading.
+            // Runs on a worker thread so the blocking WaitForExit does not freeze the UI.
             if (!await Task.Run(() => {
 
                 // Win 10 may fail the installation if error code 0x8a15005e occurs.
                 // Install by using winget instead.
+                // Install UWP Package for the current user
                 var psi = new ProcessStartInfo {
                     FileName = wingetPath,
                     Arguments = "install --id " + uwpId + " --accept-source-agreements --accept-package-agreements",
@@ -231,6 +250,8 @@ namespace GenericObnenexRestoreTool {
                 // Reading must begin after Start. WaitForExit without a timeout also waits for
                 // both redirected streams to drain, so wingetInstallLogs is complete before it is
                 // printed.
+                // Asynchronous reads start after Start and keep both pipes drained, so winget
+                // cannot stall on a full buffer.
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
@@ -238,6 +259,8 @@ namespace GenericObnenexRestoreTool {
                 process.WaitForExit();
 
                 // Check Obnenex UWP exists
+                // Success is judged by whether the package now exists for this user, not by
+                // winget's exit code.
                 if (GetCurrentUserObnenexUWPPackageName().Count < 1) {
                     LogsGenerated("Winget installing failed. Printing all winget logs...");
                     LogsGenerated(wingetInstallLogs);
@@ -261,6 +284,8 @@ namespace GenericObnenexRestoreTool {
             } else {
 
                 // Download succeeded.
+                // Reached only after the current-user install was confirmed. Provisioning fills the
+                // second half of the range, e.g. (70, 90) moves from 80 to 90.
                 // Provision The App For All Users
 
                 LogsGenerated("Provisioning the package...");
