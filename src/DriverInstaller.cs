@@ -95,7 +95,9 @@ namespace GenericObnenexRestoreTool
 
             // This uninstall is forced. A failure is only logged, so one package that can't be
             // removed does not stop the scan of the other OEM INFs.
-            if (!DiUninstallDriver(IntPtr.Zero, infPath, DIIRFLAG_FORCE_INF, ref needReboot))
+            // No force flag is passed: DIIRFLAG_FORCE_INF is an install flag, and DiUninstallDriver
+            // rejects 2 as a reserved flag, so the package would stay installed.
+            if (!DiUninstallDriver(IntPtr.Zero, infPath, 0, ref needReboot))
             {
                 int errorCode = Marshal.GetLastWin32Error();
                 LogsGenerated($"Failed to uninstall driver. Error Code: {errorCode}");
