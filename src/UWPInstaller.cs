@@ -179,7 +179,8 @@ namespace GenericObnenexRestoreTool {
                 LogsGenerated("Remove existed Obnenex UWP for current user...");
 
                 // Get removed Obnenex UWP name. Same name will be used if install again.
-                foreach (var packageName in provisionedObnenexPackageNames) {
+                // The names are the current user's own, which need not be provisioned.
+                foreach (var packageName in GetCurrentUserObnenexUWPPackageName()) {
                     LogsGenerated("RemovePackageAsync: " + packageName + "...");
                     var removeProgress = packageManager.RemovePackageAsync(packageName, RemovalOptions.RemoveForAllUsers);
 
