@@ -55,6 +55,9 @@ namespace GenericObnenexRestoreTool {
         // Winget install logs
         private string wingetInstallLogs = "";
 
+        // Guards wingetInstallLogs: stdout and stderr lines arrive on separate threads.
+        private readonly object wingetInstallLogsLock = new object();
+
 
         public UWPInstaller() { }
 
@@ -121,7 +124,9 @@ namespace GenericObnenexRestoreTool {
             // both feed this handler, so their lines interleave in arrival order. The text is
             // printed only when the install check fails.
             if (!String.IsNullOrEmpty(eData)) {
-                wingetInstallLogs = wingetInstallLogs + eData + "\n";
+                lock (wingetInstallLogsLock) {
+                    wingetInstallLogs = wingetInstallLogs + eData + "\n";
+                }
 
                 if (eData.Contains("0x8a15005e")) {
                     LogsGenerated("The connection to the Microsoft Store didn't match the Microsoft Store certificate hash.");
@@ -258,6 +263,7 @@ namespace GenericObnenexRestoreTool {
                 process.BeginErrorReadLine();
 
                 process.WaitForExit();
+                process.Dispose();
 
                 // Check Obnenex UWP exists
                 // Success is judged by whether the package now exists for this user, not by
