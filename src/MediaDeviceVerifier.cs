@@ -46,11 +46,14 @@ namespace GenericObnenexRestoreTool
             // reports 4 and the scan covers 4 to 40.
             phaseStart += 4;
             var cts = new System.Threading.CancellationTokenSource();
-            var objectCollection = await Task.Run(() =>
+            using var objectCollection = await Task.Run(() =>
             {
                 MediaDeviceVerifyProgressChanged(phaseStart);
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"SELECT * FROM Win32_PnPEntity");
-                return searcher.Get();
+                using (searcher)
+                {
+                    return searcher.Get();
+                }
             }, cts.Token);
 
             LogsGenerated("Gathering Media Device HWIDs Done.");

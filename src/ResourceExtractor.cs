@@ -95,10 +95,17 @@ namespace GenericObnenexRestoreTool
                 FileStream fileStream = new FileStream(resourceFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
 
                 //Copy zip.
-                resource.CopyTo(fileStream);
-                // Disposing flushes and closes the write stream before the zip is read back.
-                // Otherwise the archive on disk could be incomplete.
-                fileStream.Dispose();
+                try
+                {
+                    resource.CopyTo(fileStream);
+                }
+                finally
+                {
+                    // Disposing flushes and closes the write stream before the zip is read back.
+                    // Otherwise the archive on disk could be incomplete.
+                    fileStream.Dispose();
+                    resource.Dispose();
+                }
 
                 //Extract to working directory
                 ZipFile.ExtractToDirectory(resourceFilePath, workingDir);
