@@ -96,8 +96,8 @@ namespace GenericObnenexRestoreTool {
         /// Handle install button event
         /// </summary>
         public async Task BtnInstall_Click(object sender, EventArgs e) {
-            var downloadSucceed = false;
-            var driverExists = false;
+            var installSucceeded = false;
+            var uwpAppInstalled = false;
 
             // The button text doubles as state. The next click acts on the text assigned at the
             // end of a run, so these strings must match those assignments exactly.
@@ -146,7 +146,7 @@ namespace GenericObnenexRestoreTool {
 
 
                 // Each phase reports absolute values inside its own adjacent slice of 0..100. Zero
-                // INFs skips every phase and leaves downloadSucceed false, so the failure screen
+                // INFs skips every phase and leaves installSucceeded false, so the failure screen
                 // replaces the message below.
                 if (INFLoader.GetINFsToBeInstalled().Count > 0) {
 
@@ -172,15 +172,15 @@ namespace GenericObnenexRestoreTool {
                     // Phase 6
                     // False means winget was missing or the package was not detected. The run
                     // still counts as successful and then opens the Store page.
-                    driverExists = await uwpInstaller.InstallUwpAppAsync(70, 90);
+                    uwpAppInstalled = await uwpInstaller.InstallUwpAppAsync(70, 90);
 
 
                     // Phase 7
                     await resourceExtractor.ClearResourcesAsync(90, 100);
 
                     // This is reached only when every phase returned without throwing.
-                    // driverExists separately holds whether winget installed the app.
-                    downloadSucceed = true;
+                    // uwpAppInstalled separately holds whether winget installed the app.
+                    installSucceeded = true;
                 } else {
 
                     // Remove driver installation option
@@ -194,7 +194,7 @@ namespace GenericObnenexRestoreTool {
                 INFLoader = null;
             } catch (Exception ex) {
 
-                // downloadSucceed stays false here, so the failure screen follows. These details
+                // installSucceeded stays false here, so the failure screen follows. These details
                 // survive only in the logs snapshot taken below.
                 view.LogsBlock.Text += "Installation failed: " + ex.Message + "\n";
                 view.LogsBlock.Text += "Details: " + ex.StackTrace + "\n";
@@ -204,15 +204,15 @@ namespace GenericObnenexRestoreTool {
             }
 
 
-            // downloadSucceed is overwritten with the result of opening the store page. Failing to
+            // installSucceeded is overwritten with the result of opening the store page. Failing to
             // launch the store turns the run into the failure screen.
             // Open Obnenex UWP page once the installation is completed
-            if (downloadSucceed && !driverExists) {
+            if (installSucceeded && !uwpAppInstalled) {
 
                 // Installation has succeeded, but the UWP could not be installed automatically.
-                downloadSucceed = await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://pdp/?ProductId=" + uwpId));
+                installSucceeded = await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://pdp/?ProductId=" + uwpId));
                 // If the Store page cannot be opened, the run is reported as failed.
-                if (!downloadSucceed) {
+                if (!installSucceeded) {
                     view.LogsBlock.Text += "Unable to open Microsoft Store.";
                 }
 
@@ -233,11 +233,11 @@ namespace GenericObnenexRestoreTool {
             // Passing null stops the pulsing animation.
             progressBarBrush.BeginAnimation(SolidColorBrush.ColorProperty, null);
 
-            if (downloadSucceed) {
+            if (installSucceeded) {
 
                 view.ProgressBar.Value = 100;
 
-                if (!driverExists) {
+                if (!uwpAppInstalled) {
                     view.LogsBlock.Text = "\n\n\n\n" +
                         "FINAL STEP: Download Obnenex from the Microsoft Store.\n" +
                         "\n\nA system restart will be required to complete the installation.\n";
