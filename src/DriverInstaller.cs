@@ -107,13 +107,13 @@ namespace GenericObnenexRestoreTool
             }
         }
 
-        private void RemoveRegistryKeys(RegistryKey field, string key)
+        private void RemoveRegistryKeys(RegistryKey hive, string key)
         {
             // With throwOnMissingSubKey false, a key that is already gone is a no-op, so the list
             // may name keys absent on this machine.
             // Passing false makes a missing key a no-op instead of an ArgumentException, so the
             // fixed key lists below can run on any machine.
-            field.DeleteSubKeyTree(key, false);
+            hive.DeleteSubKeyTree(key, false);
         }
 
         /// <summary>
