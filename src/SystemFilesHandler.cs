@@ -56,7 +56,7 @@ namespace GenericObnenexRestoreTool
             {
                 LogsGenerated("Cleaning folder " + agsConfigurator + " ...");
                 SetAttributesNormal(agsConfigurator);
-                DeleteFolders(agsConfigurator);
+                DeleteFiles(agsConfigurator);
             }
         }
 
@@ -69,7 +69,7 @@ namespace GenericObnenexRestoreTool
             {
                 LogsGenerated("Cleaning folder " + modulesFolder + " ...");
                 SetAttributesNormal(modulesFolder);
-                DeleteFolders(modulesFolder);
+                DeleteFiles(modulesFolder);
             }
         }
 
@@ -99,7 +99,7 @@ namespace GenericObnenexRestoreTool
         /// Only files are removed; the directory tree stays. A locked file is logged and left in
         /// place.
         /// </summary>
-        private void DeleteFolders(string dir)
+        private void DeleteFiles(string dir)
         {
             foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
             {
